@@ -122,7 +122,7 @@ public class clsFH_ClaseBase
         {
             try
             {
-                oConexion = new System.Data.SqlClient.SqlConnection ("Password=<password>;Persist Security Info=True;User ID=<user>;Initial Catalog=FH_ADS;Data Source=203.0.113.10;Packet Size=4096;");
+                oConexion = new System.Data.SqlClient.SqlConnection (Environment.GetEnvironmentVariable("FH_ADS_CONEXION") ?? "Password=<password>;Persist Security Info=True;User ID=<user>;Initial Catalog=FH_ADS;Data Source=203.0.113.10;Packet Size=4096;");
                 oConexion.Open();
                 oTran = oConexion.BeginTransaction();
                 blnRegresa = true;
@@ -376,7 +376,7 @@ public class clsFH_ClaseBase
 internal class clsDataAccess
 {
     #region declaraciones
-    private string connectionString = "Data Source=203.0.113.10;initial catalog=FH_ADS;User id=<user>;password=<password>";
+    private string connectionString = Environment.GetEnvironmentVariable("FH_ADS_CONEXION") ?? "Data Source=203.0.113.10;initial catalog=FH_ADS;User id=<user>;password=<password>";
     private string m_Sentencia = "";
     private string m_DataBase = "FH_ADS";
     private bool lbo_EsDocufy = false;

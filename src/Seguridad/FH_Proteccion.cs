@@ -44,7 +44,7 @@ namespace FENRADEX.Seguridad
 				if(Id_PersonaEntidad == 0)
 					idPE = "null";
 				else
-					idPE = ID_PersonaEntidad.ToString();
+					idPE = Id_PersonaEntidad.ToString();
 				Sentencia = "EXEC sp_FHL_Aplicacion_Consulta " +
 					"@ID_Aplicacion  =  "	+	Id_Aplicacion.ToString() +
 					",@ID_PersonaEntidad = "+idPE+
