@@ -107,14 +107,15 @@ public class clsServidorSql
                 break;
             case 0x0E:
                 // Transacción: 5 inicia, 7 confirma, 8 revierte.
-                if (BitConverter.ToUInt16(peticion, inicio) == 5)
+                ushort tipoTran = BitConverter.ToUInt16(peticion, inicio);
+                if (tipoTran == 5)
                 {
                     idTran = Interlocked.Increment(ref m_UltimaTransaccion);
                     EnvChange(w, 8, idTran, 0);
                 }
                 else
                 {
-                    EnvChange(w, (byte)(BitConverter.ToUInt16(peticion, inicio) == 7 ? 9 : 10), 0, idTran);
+                    EnvChange(w, (byte)(tipoTran == 7 ? 9 : 10), 0, idTran);
                     idTran = 0;
                 }
                 Done(w, 0, 0, 0);
