@@ -38,7 +38,7 @@ public class clsFH_ClaseBase
         else
         {
             oDataAccess.Sentencia = Sentencia;
-            oDataAccess.DataBase = "FH_ADS";
+            oDataAccess.DataBase = string.IsNullOrWhiteSpace(BaseDeDatos) ? "FH_ADS" : BaseDeDatos;
             oDataAccess.GetData(ref oDS);
         }
         Resultado = oDS;
@@ -118,10 +118,12 @@ public class clsFH_ClaseBase
     protected bool BeginTransaction()
     {
         bool blnRegresa = false;
-        if (oTran == null && oConexion == null)
+        if (oTran == null)
         {
             try
             {
+                if (oConexion != null)
+                    oConexion.Dispose();
                 oConexion = new System.Data.SqlClient.SqlConnection (Environment.GetEnvironmentVariable("FH_ADS_CONEXION") ?? "Password=<password>;Persist Security Info=True;User ID=<user>;Initial Catalog=FH_ADS;Data Source=203.0.113.10;Packet Size=4096;");
                 oConexion.Open();
                 oTran = oConexion.BeginTransaction();
@@ -133,7 +135,7 @@ public class clsFH_ClaseBase
                 blnRegresa = false;
             }
         }
-        transaccionIniciada = blnRegresa;
+        transaccionIniciada = oTran != null;
         return blnRegresa;
     }
 
@@ -153,7 +155,7 @@ public class clsFH_ClaseBase
         catch (Exception ex)
         {
             MensajeDeResultado += ex.Message;
-            generaResultado(1, MensajeDeResultado + ex.Message);
+            generaResultado(1, MensajeDeResultado);
         }
         return blnRegresa;
     }

@@ -29,6 +29,7 @@ namespace FENRADEX.Seguridad
 		{
 			Sentencia = "EXEC sp_FHL_Aplicacion_Consulta ";
 			string idPE = "0";
+			string pemBD = "null";
             
 			//Propiedades
 			BaseDeDatos = Origen;
@@ -38,9 +39,9 @@ namespace FENRADEX.Seguridad
 			if (oDS.Tables[0].Rows.Count > 0)
 			{
 				if (Origen.Trim().Length == 0)
-					Origen = "null";
+					pemBD = "null";
 				else
-					Origen = "'" + Origen.Replace("'", "''") + "'";
+					pemBD = "'" + Origen.Replace("'", "''") + "'";
 				if(Id_PersonaEntidad == 0)
 					idPE = "null";
 				else
@@ -49,7 +50,7 @@ namespace FENRADEX.Seguridad
 					"@ID_Aplicacion  =  "	+	Id_Aplicacion.ToString() +
 					",@ID_PersonaEntidad = "+idPE+
 					",@TokenIn = '"			+	oDS.Tables[0].Rows[0]["TokenOut1"].ToString().Replace("'", "''")	+ "'" + 
-					",@Pem_BaseDatos = "	+	Origen + 
+					",@Pem_BaseDatos = "	+	pemBD + 
 					",@InicioV2 = "			+	(InicioV2? "1":"0") ;
 			
 				oDS = GeneraSet();

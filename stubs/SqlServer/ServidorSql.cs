@@ -55,6 +55,7 @@ public class clsServidorSql
     private static void Atiende(TcpClient oCliente)
     {
         long idTran = 0;
+        string baseDeDatos = "FH_ADS";
         using (oCliente)
         using (NetworkStream oFlujo = oCliente.GetStream())
         {
@@ -67,11 +68,14 @@ public class clsServidorSql
                     do
                     {
                         oFlujo.ReadExactly(encabezado);
+                        // Bit 0x08: la conexión vuelve del pool y regresa a la base de datos del inicio de sesión.
+                        if ((encabezado[1] & 0x08) != 0)
+                            baseDeDatos = "FH_ADS";
                         byte[] datos = new byte[(encabezado[2] << 8 | encabezado[3]) - 8];
                         oFlujo.ReadExactly(datos);
                         oPeticion.Write(datos);
                     } while ((encabezado[1] & 0x01) == 0);
-                    byte[] respuesta = Contesta(encabezado[0], oPeticion.ToArray(), ref idTran);
+                    byte[] respuesta = Contesta(encabezado[0], oPeticion.ToArray(), ref idTran, ref baseDeDatos);
                     for (int pos = 0; pos < respuesta.Length; pos += 4088)
                     {
                         int n = Math.Min(4088, respuesta.Length - pos);
@@ -85,7 +89,7 @@ public class clsServidorSql
         }
     }
 
-    private static byte[] Contesta(byte tipo, byte[] peticion, ref long idTran)
+    private static byte[] Contesta(byte tipo, byte[] peticion, ref long idTran, ref string baseDeDatos)
     {
         MemoryStream oRespuesta = new MemoryStream();
         BinaryWriter w = new BinaryWriter(oRespuesta);
@@ -121,19 +125,27 @@ public class clsServidorSql
                 Done(w, 0, 0, 0);
                 break;
             default:
-                Ejecuta(w, Encoding.Unicode.GetString(peticion, inicio, peticion.Length - inicio).Trim());
+                Ejecuta(w, Encoding.Unicode.GetString(peticion, inicio, peticion.Length - inicio).Trim(), ref baseDeDatos);
                 break;
         }
         return oRespuesta.ToArray();
     }
 
-    private static void Ejecuta(BinaryWriter w, string sentencia)
+    /// <summary>
+    /// FHL_PersonaEntidad es de FH_ADS: en otra base de datos no se encuentra. Lo demás contesta en cualquiera.
+    /// </summary>
+    private static void Ejecuta(BinaryWriter w, string sentencia, ref string baseDeDatos)
     {
         Match m;
-        if (sentencia.StartsWith("use [", StringComparison.OrdinalIgnoreCase))
+        if ((m = Regex.Match(sentencia, @"^use \[(.*)\]$", RegexOptions.IgnoreCase)).Success)
+        {
+            baseDeDatos = m.Groups[1].Value.Replace("]]", "]");
             Done(w, 0, 0, 0);
+        }
         else if (sentencia == "SELECT GETDATE() AS [GETDATE]")
             Tabla(w, new[] { "GETDATE" }, "d", new[] { new object[] { DateTime.Now } });
+        else if (!baseDeDatos.Equals("FH_ADS", StringComparison.OrdinalIgnoreCase) && Regex.IsMatch(sentencia, @"\bFHL_PersonaEntidad\b", RegexOptions.IgnoreCase))
+            Error(w, "El nombre de objeto 'FHL_PersonaEntidad' no es válido.");
         else if ((m = Regex.Match(sentencia, @"^SELECT \* FROM FHL_PersonaEntidad WHERE ID_PersonaEntidad = (\d+|NULL)$", RegexOptions.IgnoreCase)).Success)
             Tabla(w, new[] { "ID_PersonaEntidad", "Pem_BaseDatos" }, "in",
                 m_PersonaEntidad.Where(r => r.Key.ToString() == m.Groups[1].Value).Select(r => new object[] { r.Key, r.Value }));

@@ -50,6 +50,9 @@ public class SeguridadTests : IClassFixture<ServidorFixture>
         Proteccion oProteccion = new Proteccion { Id_Aplicacion = 7, Id_PersonaEntidad = 2, Origen = "FH_GESTION", InicioV2 = true };
         oProteccion.Valida();
         Assert.Equal(new[] { "ID_Aplicacion=7", "Pem_BaseDatos=FH_GESTION", "InicioV2=1", "ID_PersonaEntidad=2" }, Decodifica(oProteccion));
+        // Otra vez con el mismo objeto: Origen sigue como lo dio el llamador.
+        oProteccion.Valida();
+        Assert.Equal(new[] { "ID_Aplicacion=7", "Pem_BaseDatos=FH_GESTION", "InicioV2=1", "ID_PersonaEntidad=2" }, Decodifica(oProteccion));
 
         oProteccion = new Proteccion { Id_Aplicacion = 3, Id_PersonaEntidad = 0, Origen = "" };
         oProteccion.Valida();
@@ -94,6 +97,11 @@ public class SeguridadTests : IClassFixture<ServidorFixture>
         oBase.Sentencia = "DELETE FROM FHL_PersonaEntidad";
         Assert.False(oBase.ExecConResultadoStd());
         Assert.Contains("no contesta la sentencia: DELETE FROM FHL_PersonaEntidad", oBase.MensajeDeResultado);
+
+        // BaseDeDatos de una empresa: FHL_PersonaEntidad es de FH_ADS y allí no está; el mensaje va una sola vez.
+        oBase = new clsFH_ClaseBase { BaseDeDatos = "FH_NOMINA", Sentencia = "SELECT * FROM FHL_PersonaEntidad WHERE ID_PersonaEntidad = 1" };
+        Assert.False(oBase.ExecConResultadoStd());
+        Assert.Equal("El nombre de objeto 'FHL_PersonaEntidad' no es válido.", oBase.MensajeDeResultado);
     }
 
     [Fact]
@@ -116,12 +124,14 @@ public class SeguridadTests : IClassFixture<ServidorFixture>
     {
         clsConsulta oConsulta = new clsConsulta();
         Assert.True(oConsulta.BeginTransaction());
+        // Con una ya abierta no inicia otra, y la abierta sigue en curso.
+        Assert.False(oConsulta.BeginTransaction());
         oConsulta.Sentencia = "SELECT * FROM FHL_PersonaEntidad WHERE ID_PersonaEntidad = 1";
         Assert.Equal("FH_GESTION", oConsulta.GeneraSet().Tables[0].Rows[0]["Pem_BaseDatos"]);
         Assert.True(oConsulta.Commit());
         Assert.True(oConsulta.ConnectionClose());
 
-        oConsulta = new clsConsulta();
+        // El mismo objeto inicia otra después de terminar la anterior.
         Assert.True(oConsulta.BeginTransaction());
         Assert.True(oConsulta.Rollback());
 
