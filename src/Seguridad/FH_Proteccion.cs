@@ -34,8 +34,7 @@ namespace FENRADEX.Seguridad
 			//Propiedades
 			BaseDeDatos = Origen;
 			//Genera el set
-			DataSet oDS = new DataSet();
-			oDS = GeneraSet();
+			DataSet oDS = GeneraSet();
 			if (oDS.Tables[0].Rows.Count > 0)
 			{
 				if (Origen.Trim().Length == 0)
