@@ -432,11 +432,11 @@ internal class clsDataAccess
                 osqlCon.Open();
                 osqlCon.ChangeDatabase(DataBase);
                 sqlComm.CommandTimeout = 90000;
-                System.Data.SqlClient.SqlDataAdapter dsGet = new System.Data.SqlClient.SqlDataAdapter();
+                System.Data.SqlClient.SqlDataAdapter sqlDA = new System.Data.SqlClient.SqlDataAdapter();
                 sqlComm.CommandType = CommandType.Text;
                 sqlComm.CommandText = Sentencia;
-                dsGet.SelectCommand = sqlComm;
-                dsGet.Fill(ds);
+                sqlDA.SelectCommand = sqlComm;
+                sqlDA.Fill(ds);
             }
             osqlCon.Close();
         }
